@@ -724,7 +724,8 @@ namespace GenericModule
 
 			if (!module.settings.App.HasSuccessfullyUpdatedAtLeastOnce)
 			{
-				Update();
+				StartAfterUpdate = true;
+				return Update();
 			}
 
 			if (State == ApplicationState.Failed)
