@@ -15,13 +15,14 @@ namespace GenericModule.Tests
         public const string EchoServer = """
             #!/bin/sh
             t() { date +%H:%M:%S; }
-            echo "[$(t)] [INFO] Starting $*"
+            echo "[$(t)] [INFO] Starting $* $GREETING"
             echo "[$(t)] [INFO] Ready."
             while read -r line; do
               case "$line" in
                 stop) exit 0 ;;
                 join\ *) echo "[$(t)] [INFO] \"${line#join }\" (${line#join }-id) connected from [127.0.0.1:50000]" ;;
                 leave\ *) echo "[$(t)] [INFO] \"${line#leave }\" (${line#leave }-id) disconnected (Reason: quit)" ;;
+                say\ *) echo "[$(t)] [CHAT] <Alice> ${line#say }" ;;
                 *) echo "[$(t)] [INFO] You said: $line" ;;
               esac
             done
@@ -33,11 +34,11 @@ namespace GenericModule.Tests
         public GenericApp App;
         public WebMethodsBase Api;
 
-        // The settings are GenericModuleConfig's App section; files are written into the instance folder first.
-        public Instance(object app, object manifest = null, object metaconfig = null, params (string Path, string Contents)[] files)
+        // The settings are GenericModuleConfig's sections; files are written into the instance folder first.
+        public Instance(object settings, object manifest = null, object metaconfig = null, params (string Path, string Contents)[] files)
         {
             Directory.SetCurrentDirectory(Folder);
-            File.WriteAllText("GenericModuleConfig.json", JsonConvert.SerializeObject(new { App = app }));
+            File.WriteAllText("GenericModuleConfig.json", JsonConvert.SerializeObject(settings));
             if (manifest != null)
             {
                 File.WriteAllText("configmanifest.json", JsonConvert.SerializeObject(manifest));
@@ -80,7 +81,14 @@ namespace GenericModule.Tests
             return app;
         }
 
-        public static Instance Echo(params (string Key, object Value)[] more) => new Instance(EchoApp(more), files: ("app/server.sh", EchoServer));
+        public static Instance Echo(params (string Key, object Value)[] more) => new Instance(new { App = EchoApp(more) }, files: ("app/server.sh", EchoServer));
+
+        public static int FreePort()
+        {
+            using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        }
 
         public async Task WaitUntil(Func<bool> condition, string what)
         {

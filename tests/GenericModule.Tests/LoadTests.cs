@@ -14,7 +14,7 @@ namespace GenericModule.Tests
                 new { FieldName = "Pvp", InputType = "checkbox", DefaultValue = "True" },
                 new { FieldName = "$MaxUsers", DefaultValue = "" },
             };
-            using var instance = new Instance(new { ApplicationPort1 = 27015, RemoteAdminPort = 27020, MaxUsers = 12 }, manifest);
+            using var instance = new Instance(new { App = new { ApplicationPort1 = 27015, RemoteAdminPort = 27020, MaxUsers = 12 } }, manifest);
             var app = instance.Module.settings.App;
 
             Assert.Equal(new[] { ("ApplicationPort1", 27015), ("RemoteAdminPort", 27020) }, app.Ports.Select(p => (p.Ref, p.Port)));
@@ -39,7 +39,7 @@ namespace GenericModule.Tests
                 new { ConfigFile = "settings.json", Importable = true },
                 new { ConfigFile = "game.ini" },
             };
-            using var instance = new Instance(new { UpdateSources = stages, PreStartStages = stages }, metaconfig: metaconfig);
+            using var instance = new Instance(new { App = new { UpdateSources = stages, PreStartStages = stages } }, metaconfig: metaconfig);
 
             Assert.Equal("Everywhere", Assert.Single(instance.Module.settings.App.UpdateSources).UpdateStageName);
             Assert.Equal("Everywhere", Assert.Single(instance.Module.settings.App.PreStartStages).UpdateStageName);

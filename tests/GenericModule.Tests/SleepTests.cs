@@ -1,0 +1,41 @@
+using System.Net;
+using System.Net.Sockets;
+using ModuleShared;
+
+namespace GenericModule.Tests
+{
+    public class SleepTests
+    {
+        private static Instance Sleeper(int port, params (string, object)[] more) => Instance.Echo(
+            [("ApplicationIPBinding", "127.0.0.1"), ("SupportsUniversalSleep", true), ("Ports", new[] { new { Ref = "ApplicationPort1", Port = port } }), .. more]);
+
+        [Fact]
+        public async Task SleepStopsTheApplicationAndAPacketWakesIt()
+        {
+            var port = Instance.FreePort();
+            using var instance = Sleeper(port);
+            await instance.StartReady();
+
+            Assert.True(instance.App.Sleep().Status);
+            await instance.WaitForState(ApplicationState.Sleeping);
+            Assert.Null(instance.App.ApplicationProcess);
+
+            using var udp = new UdpClient();
+            await instance.WaitUntil(() => udp.Send([1], 1, new IPEndPoint(IPAddress.Loopback, port)) > 0 && instance.App.State == ApplicationState.Ready, "a packet to wake it");
+        }
+
+        [Fact]
+        public async Task TickPutsAnEmptyServerToSleepAfterTheDelay()
+        {
+            using var instance = Sleeper(Instance.FreePort());
+            await instance.StartReady();
+            instance.Module.settings.Limits.SleepDelayMinutes = 2;
+
+            instance.App.Tick(null, EventArgs.Empty);
+            Assert.Equal(ApplicationState.Ready, instance.App.State);
+            instance.App.Tick(null, EventArgs.Empty);
+
+            await instance.WaitForState(ApplicationState.Sleeping);
+        }
+    }
+}
