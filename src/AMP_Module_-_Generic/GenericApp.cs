@@ -875,12 +875,6 @@ namespace GenericModule
 				throw;
 			}
 
-			if (module.settings.App.HasReadableConsole)
-			{
-				ApplicationProcess.BeginOutputReadLine();
-				ApplicationProcess.BeginErrorReadLine();
-			}
-
 			State = ApplicationState.Starting;
 
 			if (module.settings.App.ApplicationReadyMode == GenericModuleConfig.ReadyIndicator.Immediate)
@@ -890,6 +884,12 @@ namespace GenericModule
 			else if (!module.settings.App.RapidStartup && CurrentTask == null)
 			{
 				CurrentTask = module.taskManager.CreateTask($"Starting {module.settings.App.DisplayName}...", "", false, true, true);
+			}
+
+			if (module.settings.App.HasReadableConsole)
+			{
+				ApplicationProcess.BeginOutputReadLine();
+				ApplicationProcess.BeginErrorReadLine();
 			}
 
 			if (RCONClient != null)
