@@ -144,8 +144,7 @@ namespace GenericModule.Tests
 
             instance.App.Stop();
 
-            await instance.WaitForState(ApplicationState.Stopped);
-            Assert.Null(instance.App.ApplicationProcess);
+            await instance.WaitForStopped();
         }
 
         [Fact]

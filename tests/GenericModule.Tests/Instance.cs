@@ -101,6 +101,8 @@ namespace GenericModule.Tests
 
         public Task WaitForState(ApplicationState state) => WaitUntil(() => App.State == state, state.ToString());
 
+        public Task WaitForStopped() => WaitUntil(() => App.State == ApplicationState.Stopped && App.ApplicationProcess == null, "the application to stop");
+
         public Task WaitForConsole(string contents) => WaitUntil(() => App.ConsoleEntries.Any(e => e.Contents.Contains(contents)), contents);
 
         public async Task StartReady()
@@ -114,7 +116,7 @@ namespace GenericModule.Tests
             if (App.ApplicationProcess != null)
             {
                 App.Kill();
-                WaitForState(ApplicationState.Stopped).Wait();
+                WaitForStopped().Wait();
             }
             Directory.SetCurrentDirectory(previousFolder);
             Directory.Delete(Folder, true);

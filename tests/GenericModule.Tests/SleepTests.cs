@@ -17,8 +17,7 @@ namespace GenericModule.Tests
             await instance.StartReady();
 
             Assert.True(instance.App.Sleep().Status);
-            await instance.WaitForState(ApplicationState.Sleeping);
-            Assert.Null(instance.App.ApplicationProcess);
+            await instance.WaitUntil(() => instance.App.State == ApplicationState.Sleeping && instance.App.ApplicationProcess == null, "the application to sleep");
 
             using var udp = new UdpClient();
             await instance.WaitUntil(() => udp.Send([1], 1, new IPEndPoint(IPAddress.Loopback, port)) > 0 && instance.App.State == ApplicationState.Ready, "a packet to wake it");

@@ -103,8 +103,7 @@ namespace GenericModule.Tests
             await instance.WaitForState(ApplicationState.Ready);
             instance.App.Stop();
 
-            await instance.WaitForState(ApplicationState.Stopped);
-            Assert.Null(instance.App.ApplicationProcess);
+            await instance.WaitForStopped();
             Assert.Equal(1, server.Downloads);
             Assert.Equal(1, starts);
         }
