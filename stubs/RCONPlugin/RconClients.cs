@@ -38,7 +38,7 @@ namespace RCONPlugin
         public bool StartupCheck { get; private set; }
         public event EventHandler<IRconPacket> RConDataReceived;
 
-        // Tries to log in until it has, or until the token is cancelled.
+        // Tries to log in until it has, or until the token is cancelled (then the wait throws TaskCanceledException).
         public async Task Connect(IPAddress ip, int port, string password, CancellationToken token)
         {
             while (!StartupCheck)
@@ -48,7 +48,7 @@ namespace RCONPlugin
                     await Login(ip, port, password);
                     Connected = StartupCheck = true;
                 }
-                catch (Exception e) when (e is not TaskCanceledException)
+                catch (Exception e)
                 {
                     ModuleShared.Utilities.DefaultLogger.Debug($"RCON login to {ip}:{port} failed: {e.Message}");
                     Disconnect();
