@@ -90,13 +90,10 @@ namespace ModuleShared
 
     public static class StringExtensions
     {
-        public static bool Match(this string input, string pattern, out Match match) => input.Match(new Regex(pattern), out match);
+        // Regex's static methods keep the patterns they have parsed, so a pattern used for every line is parsed once.
+        public static bool Match(this string input, string pattern, out Match match) => (match = Regex.Match(input, pattern)).Success;
 
-        public static bool Match(this string input, Regex regex, out Match match)
-        {
-            match = regex.Match(input);
-            return match.Success;
-        }
+        public static bool Match(this string input, Regex regex, out Match match) => (match = regex.Match(input)).Success;
 
         public static bool IsMatch(this string input, string pattern) => Regex.IsMatch(input, pattern);
 
