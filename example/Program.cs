@@ -12,10 +12,11 @@ if (args.Length != 1 || !Directory.Exists(args[0]))
 
 Directory.SetCurrentDirectory(args[0]);
 var log = Utilities.DefaultLogger;
+var serializer = new JsonConfigSerializer();
 var features = new FeatureManager();
 features.Register(new Steamcmdhelper());
 
-var module = new ModuleMain(log, new JsonConfigSerializer(), new PlatformInfo(), new RunningTasksManager(log), features, null);
+var module = new ModuleMain(log, serializer, new PlatformInfo(), new RunningTasksManager(log), features, null);
 module.Init(out var app, out var api);
 module.PostInit();
 
@@ -30,49 +31,68 @@ string line;
 while ((line = Console.ReadLine()) != null && line != "/quit")
 {
     var words = line.Split(' ', 3);
-    switch (line.StartsWith('/') ? words[0] : null)
+    try
     {
-        case null:
-            ((IHasWriteableConsole)app).WriteLine(line);
-            break;
-        case "/start":
-            Console.WriteLine(app.Start());
-            break;
-        case "/stop":
-            app.Stop();
-            break;
-        case "/restart":
-            app.Restart();
-            break;
-        case "/kill":
-            app.Kill();
-            break;
-        case "/update":
-            Console.WriteLine(app.Update());
-            break;
-        case "/sleep":
-            Console.WriteLine(app.SupportsSleep ? app.Sleep() : "This application does not support sleep.");
-            break;
-        case "/status":
-            Console.WriteLine($"State: {app.State}; users: {string.Join(", ", users.Users.Select(u => u.Name))}; metrics: " +
-                string.Join(", ", ((IReportMetrics)app).Metrics.Select(m => $"{m.Key}={m.Value.RawValue}")));
-            break;
-        case "/set" when words.Length == 3:
-            module.Backing[words[1]] = words[2];
-            module.SaveChanges(words[1], words[2]);
-            break;
-        case "/import":
-            var changes = (IDictionary<string, string>)api.GetType().GetMethod("ImportConfig").Invoke(api, [words.Length > 1 ? words[1] : null]);
-            Console.WriteLine($"Imported: {string.Join(", ", changes.Select(c => $"{c.Key}={c.Value}"))}");
-            break;
-        default:
-            Console.WriteLine($"Unknown command {line}");
-            break;
+        switch (line.StartsWith('/') ? words[0] : null)
+        {
+            case null:
+                ((IHasWriteableConsole)app).WriteLine(line);
+                break;
+            case "/start":
+                Console.WriteLine(app.Start());
+                break;
+            case "/stop":
+                app.Stop();
+                break;
+            case "/restart":
+                app.Restart();
+                break;
+            case "/kill":
+                app.Kill();
+                break;
+            case "/update":
+                Console.WriteLine(app.Update());
+                break;
+            case "/sleep":
+                Console.WriteLine(app.SupportsSleep ? app.Sleep() : "This application does not support sleep.");
+                break;
+            case "/status":
+                Console.WriteLine($"State: {app.State}; users: {string.Join(", ", users.Users.Select(u => u.Name))}; metrics: " +
+                    string.Join(", ", ((IReportMetrics)app).Metrics.Select(m => $"{m.Key}={m.Value.RawValue}")));
+                break;
+            case "/set" when words.Length == 3:
+                module.Backing[words[1]] = words[2];
+                module.SaveChanges(words[1], words[2]);
+                break;
+            case "/import":
+                var changes = (IDictionary<string, string>)api.GetType().GetMethod("ImportConfig").Invoke(api, [words.Length > 1 ? words[1] : null]);
+                Console.WriteLine($"Imported: {string.Join(", ", changes.Select(c => $"{c.Key}={c.Value}"))}");
+                break;
+            default:
+                Console.WriteLine($"Unknown command {line}");
+                break;
+        }
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine($"Error: {e.GetBaseException().Message.ReplaceLineEndings(" ")}");
     }
 }
 
-if (app.State != ApplicationState.Stopped)
+// As the host does when it shuts down: save the module's settings stores, then end a running application.
+foreach (var store in module.SettingStores)
 {
-    app.Kill();
+    serializer.Save(store, "");
+}
+try
+{
+    if (((AppServerBase)app).ApplicationProcess?.HasExited == false)
+    {
+        app.Kill();
+    }
+}
+catch (InvalidOperationException)
+{
+    // The process was never started.
 }
 return 0;
