@@ -2038,7 +2038,7 @@ namespace GenericModule
 						return ActionResult.FailureReason($"'{utilityname}' is not installed.");
 					}
 
-					string tarArgs = ((ext == ".bz2") ? "xvf" : "zxf");
+					string tarArgs = ((ext == ".bz2" || ext == ".tar") ? "xvf" : "zxf");
 
 					var result2 = Utilities.RunUtility(tarPath, $"{tarArgs} \"{archiveFilename}\"", Path.GetFullPath(toTarget));
 					if (result2 != 0)

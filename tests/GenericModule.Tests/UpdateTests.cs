@@ -1,3 +1,4 @@
+using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
 using ModuleShared;
@@ -6,7 +7,7 @@ namespace GenericModule.Tests
 {
     public class UpdateTests
     {
-        // Serves a zip that holds the echo server, on 127.0.0.1, and counts the downloads.
+        // Serves a zip that holds the echo server (or, for a .tar, an archive that holds readme.txt), on 127.0.0.1, and counts the downloads.
         private sealed class ZipServer : IDisposable
         {
             private readonly HttpListener listener = new HttpListener();
@@ -25,13 +26,18 @@ namespace GenericModule.Tests
                 {
                     entry.Write(Instance.EchoServer);
                 }
+                var tar = new MemoryStream();
+                using (var writer = new TarWriter(tar, true))
+                {
+                    writer.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, "readme.txt") { DataStream = new MemoryStream("From the tar"u8.ToArray()) });
+                }
                 Task.Run(async () =>
                 {
                     while (listener.IsListening)
                     {
                         var context = await listener.GetContextAsync();
                         Interlocked.Increment(ref Downloads);
-                        context.Response.OutputStream.Write(zip.ToArray());
+                        context.Response.OutputStream.Write((context.Request.Url.AbsolutePath.EndsWith(".tar") ? tar : zip).ToArray());
                         context.Response.Close();
                     }
                 });
@@ -50,6 +56,7 @@ namespace GenericModule.Tests
                 UpdateSources = new object[]
                 {
                     new { UpdateSourcePlatform = "Both", UpdateSource = "FetchURL", UpdateSourceData = url, UnzipUpdateSource = true, OverwriteExistingFiles = true },
+                    new { UpdateSourcePlatform = "Both", UpdateSource = "FetchURL", UpdateSourceData = Path.ChangeExtension(url, ".tar"), UnzipUpdateSource = true },
                     new { UpdateSourcePlatform = "Both", UpdateSource = "CreateFile", UpdateSourceArgs = "{{$FullBaseDir}}motd.txt", UpdateSourceData = "Welcome" },
                     new { UpdateSourcePlatform = "Both", UpdateSource = "SetExecutableFlag", UpdateSourceArgs = "server.sh" },
                     new { UpdateSourcePlatform = "Both", UpdateSource = "CreateFile", UpdateSourceArgs = "skipped.txt", UpdateSourceConditionSetting = "Edition", UpdateSourceConditionValue = "Full" },
@@ -71,9 +78,10 @@ namespace GenericModule.Tests
             Assert.Equal(TaskState.Completed, task.State);
             Assert.True(File.GetUnixFileMode("app/server.sh").HasFlag(UnixFileMode.UserExecute));
             Assert.Equal("Welcome", File.ReadAllText("app/motd.txt"));
+            Assert.Equal("From the tar", File.ReadAllText("app/readme.txt"));
             Assert.False(File.Exists("skipped.txt"));
             Assert.True(Directory.Exists("once"));
-            Assert.Equal(4, instance.Module.settings.App.UpdateSources.Count);
+            Assert.Equal(5, instance.Module.settings.App.UpdateSources.Count);
             Assert.True(instance.Module.settings.App.HasSuccessfullyUpdatedAtLeastOnce);
             Assert.Contains("app.zip", File.ReadAllLines("app/.autoExclude"));
         }
@@ -104,7 +112,7 @@ namespace GenericModule.Tests
             instance.App.Stop();
 
             await instance.WaitForStopped();
-            Assert.Equal(1, server.Downloads);
+            Assert.Equal(2, server.Downloads);
             Assert.Equal(1, starts);
         }
     }
