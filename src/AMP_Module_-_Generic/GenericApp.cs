@@ -1983,6 +1983,7 @@ namespace GenericModule
 				if (!result.Status)
 				{
 					task.End(TaskState.Failed, result.Reason);
+					return result;
 				}
 				else
 				{

@@ -89,13 +89,16 @@ namespace GenericModule.Tests
         [Fact]
         public async Task AFailingStageFailsTheUpdateWithItsReason()
         {
-            using var instance = UpdatingInstance("http://127.0.0.1:9/missing.zip");
+            // The zip is downloaded under a .bz2 name: tar can't extract it.
+            using var server = new ZipServer();
+            using var instance = UpdatingInstance(Path.ChangeExtension(server.Url, ".bz2"));
 
             var task = instance.App.Update();
 
             await task.WaitForCompletionAsync();
             await instance.WaitForState(ApplicationState.Failed);
             Assert.Equal(TaskState.Failed, task.State);
+            Assert.StartsWith("tar returned exit code", task.Reason);
             Assert.False(instance.Module.settings.App.HasSuccessfullyUpdatedAtLeastOnce);
         }
 
