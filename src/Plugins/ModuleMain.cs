@@ -171,7 +171,7 @@ namespace GenericModule
                 case "newguid":
                     return Guid.NewGuid().ToString();
                 case "randomdigits":
-                    return RandomDigits(m.Groups[2].Success ? m.Groups[2].Value.CoerceInto<int>() : 8);
+                    return RandomDigits(m.Groups[2].Length > 0 ? m.Groups[2].Value.CoerceInto<int>() : 8);
                 default:
                     return defaultValue;
             }

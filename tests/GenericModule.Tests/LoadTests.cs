@@ -11,6 +11,7 @@ namespace GenericModule.Tests
             {
                 new { FieldName = "ServerName", DefaultValue = "My Server", ParamFieldName = "name" },
                 new { FieldName = "Token", DefaultValue = "{{randomdigits(6)}}" },
+                new { FieldName = "Pin", DefaultValue = "{{randomdigits()}}" },
                 new { FieldName = "Pvp", InputType = "checkbox", DefaultValue = "True" },
                 new { FieldName = "$MaxUsers", DefaultValue = "" },
             };
@@ -21,6 +22,7 @@ namespace GenericModule.Tests
             Assert.Equal(0, app.ApplicationPort1);
             Assert.Equal("My Server", instance.Module.Backing["ServerName"]);
             Assert.Matches(@"^\d{6}$", instance.Module.Backing["Token"]);
+            Assert.Matches(@"^\d{8}$", instance.Module.Backing["Pin"]);
             Assert.Equal(new[] { "True", "False" }, instance.Module.DynamicSettingSpecs.Single(s => s.FieldName == "Pvp").EnumValues.Keys);
             Assert.Equal("12", instance.Module.Backing["$MaxUsers"]);
         }
