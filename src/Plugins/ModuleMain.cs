@@ -795,12 +795,13 @@ namespace GenericModule
                 }
 
                 var variables = settings.App.GetSharedVariables();
+                var lines = new List<string>();
 
                 foreach (var s in subsections)
                 {
                     if (!string.IsNullOrWhiteSpace(headerFormat))
                     {
-                        sw.WriteLine(string.Format(headerFormat, s.Heading));
+                        lines.Add(string.Format(headerFormat, s.Heading));
                     }
 
                     if (s.AutoMap)
@@ -809,14 +810,17 @@ namespace GenericModule
                           .Where(s => !s.IncludeInCommandLine)
                           .Select(s => new { name = s.FieldName, value = variables.ContainsKey(s.FieldName) ? variables[s.FieldName] : s.FieldName })
                           .Select(n => string.Format(configFormat, n.name, n.value))
-                          .ForEach(sw.WriteLine);
+                          .ForEach(lines.Add);
                     }
 
                     s.SettingMappings
                       .Select(kvp => new { name = kvp.Key, value = variables.ContainsKey(kvp.Value) ? variables[kvp.Value] : kvp.Value })
                       .Select(n => string.Format(configFormat, n.name, n.value))
-                      .ForEach(sw.WriteLine);
+                      .ForEach(lines.Add);
                 }
+
+                // JSON entries are separated by commas, with none after the last.
+                lines.Select((line, i) => fileInfo.ConfigType == "jsonkvp" && i < lines.Count - 1 ? line + "," : line).ForEach(sw.WriteLine);
 
                 if (!string.IsNullOrEmpty(fileFooter))
                 {

@@ -5,13 +5,14 @@ namespace GenericModule.Tests
     public class SettingsTests
     {
         [Fact]
-        public void SavingASettingWritesIniSubsectionsAndMergesIntoJson()
+        public void SavingASettingWritesIniSubsectionsAndJsonkvpAndMergesIntoJson()
         {
             var manifest = new[] { new { FieldName = "ServerName", ParamFieldName = "server.name", DefaultValue = "Main" } };
             var metaconfig = new object[]
             {
                 new { ConfigFile = "game.ini", Subsections = new[] { new { Heading = "Server", SettingMappings = new Dictionary<string, string> { ["Name"] = "ServerName", ["Port"] = "$ApplicationPort1" } } } },
                 new { ConfigFile = "settings.json", ConfigType = "json", AutoMap = true },
+                new { ConfigFile = "flat.json", Subsections = new[] { new { Heading = "", SettingMappings = new Dictionary<string, string> { ["name"] = "ServerName", ["port"] = "$ApplicationPort1" } } } },
             };
             using var instance = new Instance(new { App = Instance.EchoApp(("ApplicationPort1", 27015)) }, manifest, metaconfig,
                 ("app/settings.json", """{ "server": { "name": "Main", "slots": 8 } }"""));
@@ -23,6 +24,7 @@ namespace GenericModule.Tests
             var json = JObject.Parse(File.ReadAllText("app/settings.json"));
             Assert.Equal("Other", (string)json.SelectToken("server.name"));
             Assert.Equal(8, (int)json.SelectToken("server.slots"));
+            Assert.Equal(new JObject { ["name"] = "Other", ["port"] = "27015" }, JObject.Parse(File.ReadAllText("app/flat.json")), JToken.EqualityComparer);
         }
 
         [Fact]
