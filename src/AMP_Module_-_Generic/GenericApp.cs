@@ -253,7 +253,7 @@ namespace GenericModule
 
 		private SimpleUser FindUser(string query)
 		{
-			if (query == null)
+			if (string.IsNullOrEmpty(query))
 				return null;
 			return Users.FirstOrDefault(u => u.Name == query || u.Id == query || u.UID == query || u.SessionID == query);
 		}

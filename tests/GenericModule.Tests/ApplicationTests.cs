@@ -57,6 +57,7 @@ namespace GenericModule.Tests
             instance.App.WriteLine("join Alice");
             await instance.WaitUntil(() => instance.App.Users.Any(), "Alice to join");
             Assert.Equal("Alice-id", instance.App.Users.Single().Id);
+            instance.App.WriteLine("leave Nobody");
             instance.App.WriteLine("say hello all");
             instance.App.WriteLine("leave Alice");
             await instance.WaitUntil(() => !instance.App.Users.Any(), "Alice to leave");
