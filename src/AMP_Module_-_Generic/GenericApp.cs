@@ -161,9 +161,9 @@ namespace GenericModule
 			if (module.settings.Limits.SleepOnStart && !SuppressSleepOnStart)
 			{
 				module.log.Info("Sleep on start is enabled, sleeping now...");
-				SuppressSleepOnStart = false;
 				Sleep();
 			}
+			SuppressSleepOnStart = false;
 		}
 
 		private void SleepServer_Wakeup(object sender, WakeupReasonEventArgs e)

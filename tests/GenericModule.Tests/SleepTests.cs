@@ -10,7 +10,7 @@ namespace GenericModule.Tests
             [("ApplicationIPBinding", "127.0.0.1"), ("SupportsUniversalSleep", true), ("Ports", new[] { new { Ref = "ApplicationPort1", Port = port } }), .. more]);
 
         [Fact]
-        public async Task SleepStopsTheApplicationAndAPacketWakesIt()
+        public async Task SleepStopsTheApplicationAPacketWakesItAndTheNextStartSleepsOnStart()
         {
             var port = Instance.FreePort();
             using var instance = Sleeper(port);
@@ -21,6 +21,13 @@ namespace GenericModule.Tests
 
             using var udp = new UdpClient();
             await instance.WaitUntil(() => udp.Send([1], 1, new IPEndPoint(IPAddress.Loopback, port)) > 0 && instance.App.State == ApplicationState.Ready, "a packet to wake it");
+
+            // Sleep on start spares the wake-up's start only: the next start sleeps.
+            instance.Module.settings.Limits.SleepOnStart = true;
+            instance.App.Stop();
+            await instance.WaitForStopped();
+            Assert.True(instance.App.Start().Status);
+            await instance.WaitUntil(() => instance.App.State == ApplicationState.Sleeping && instance.App.ApplicationProcess == null, "the start to sleep");
         }
 
         [Fact]
