@@ -59,11 +59,38 @@ namespace RCONPlugin
 
         protected abstract Task Login(IPAddress ip, int port, string password);
 
-        public abstract Task SendMessage(string command);
+        // Sends nothing without a login; an error while sending is logged, not thrown.
+        public async Task SendMessage(string command)
+        {
+            if (!Connected)
+            {
+                ModuleShared.Utilities.DefaultLogger.Warning($"RCON is not connected: '{command}' was not sent.");
+                return;
+            }
+            try
+            {
+                await SendCommand(command);
+            }
+            catch (Exception e)
+            {
+                ModuleShared.Utilities.DefaultLogger.Warning($"RCON could not send '{command}': {e.Message}");
+            }
+        }
+
+        protected abstract Task SendCommand(string command);
 
         public virtual void Disconnect()
         {
             Connected = StartupCheck = false;
+        }
+
+        // The server ended the current connection: log out, so that the next Connect logs in afresh.
+        protected void Ended(bool isCurrent)
+        {
+            if (isCurrent)
+            {
+                Disconnect();
+            }
         }
 
         protected void Received(string body)
@@ -75,25 +102,34 @@ namespace RCONPlugin
         }
     }
 
-    // Source RCON over TCP, spoken by CoreRCON.
+    // Source RCON over TCP, spoken by CoreRCON in its plain mode: a server that doesn't mirror an empty packet
+    // (as Minecraft's) still gets its answers read.
     public class SourceRconClient : RconClientBase
     {
         private RCON rcon;
 
         protected override async Task Login(IPAddress ip, int port, string password)
         {
-            rcon = new RCON(ip, (ushort)port, password, 10000, true);
-            rcon.OnDisconnected += () => Connected = false;
-            await rcon.ConnectAsync();
+            var connection = rcon = new RCON(ip, (ushort)port, password, 10000, false);
+            connection.OnDisconnected += () => Ended(connection == rcon);
+            await connection.ConnectAsync();
         }
 
-        public override async Task SendMessage(string command) => Received(await rcon.SendCommandAsync(command));
+        protected override async Task SendCommand(string command) => Received(await rcon.SendCommandAsync(command));
 
         public override void Disconnect()
         {
             base.Disconnect();
-            rcon?.Dispose();
+            var connection = rcon;
             rcon = null;
+            try
+            {
+                connection?.Dispose();
+            }
+            catch (SocketException)
+            {
+                // CoreRCON shuts down the socket even when it never connected.
+            }
         }
     }
 
@@ -111,11 +147,12 @@ namespace RCONPlugin
             await tcp.ConnectAsync(ip, port);
             writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
             await writer.WriteLineAsync(string.Format(LoginFormat, password));
-            _ = ReadLines(new StreamReader(tcp.GetStream()));
+            _ = ReadLines(tcp);
         }
 
-        private async Task ReadLines(StreamReader reader)
+        private async Task ReadLines(TcpClient client)
         {
+            var reader = new StreamReader(client.GetStream());
             try
             {
                 string line;
@@ -127,10 +164,10 @@ namespace RCONPlugin
             catch (Exception e) when (e is IOException or ObjectDisposedException)
             {
             }
-            Connected = false;
+            Ended(client == tcp);
         }
 
-        public override Task SendMessage(string command) => writer.WriteLineAsync(command);
+        protected override Task SendCommand(string command) => writer.WriteLineAsync(command);
 
         public override void Disconnect()
         {
@@ -211,7 +248,7 @@ namespace RCONPlugin
     {
         protected override async Task LogIn() => OnPacket(CheckPassword(await Request(OutOfBand($"rcon {Password} status"))));
 
-        public override Task SendMessage(string command) => Send(OutOfBand($"rcon {Password} {command}"));
+        protected override Task SendCommand(string command) => Send(OutOfBand($"rcon {Password} {command}"));
 
         protected override void OnPacket(byte[] data) => Received(Text(data));
     }
@@ -229,7 +266,7 @@ namespace RCONPlugin
 
         private byte[] Command(string command) => OutOfBand($"rcon {challenge} \"{Password}\" {command}\n");
 
-        public override Task SendMessage(string command) => Send(Command(command));
+        protected override Task SendCommand(string command) => Send(Command(command));
 
         protected override void OnPacket(byte[] data) => Received(Text(data));
     }
@@ -238,7 +275,10 @@ namespace RCONPlugin
     public class BattlEyeClient : UdpRconClient
     {
         private const byte LoginPacket = 0x00, CommandPacket = 0x01, ServerMessagePacket = 0x02;
+        // The server drops a client that sends no command packet for 45 seconds: an empty one keeps it logged in.
+        private static readonly TimeSpan KeepAliveInterval = TimeSpan.FromSeconds(30);
         private byte sequence;
+        private Timer keepAlive;
 
         protected override async Task LogIn()
         {
@@ -247,9 +287,16 @@ namespace RCONPlugin
             {
                 throw new UnauthorizedAccessException("BattlEye login refused.");
             }
+            keepAlive = new Timer(_ => _ = SendMessage(""), null, KeepAliveInterval, KeepAliveInterval);
         }
 
-        public override Task SendMessage(string command) =>
+        public override void Disconnect()
+        {
+            keepAlive?.Dispose();
+            base.Disconnect();
+        }
+
+        protected override Task SendCommand(string command) =>
             Send(Packet(CommandPacket, [sequence++, .. Encoding.UTF8.GetBytes(command)]));
 
         protected override void OnPacket(byte[] data)
@@ -331,10 +378,10 @@ namespace RCONPlugin
             catch (Exception e) when (e is WebSocketException or ObjectDisposedException or JsonException)
             {
             }
-            Connected = false;
+            Ended(client == socket);
         }
 
-        public override Task SendMessage(string command)
+        protected override Task SendCommand(string command)
         {
             var json = JsonConvert.SerializeObject(new WebRconMessage { Identifier = ++identifier, Message = command, Name = "WebRcon" });
             return socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
