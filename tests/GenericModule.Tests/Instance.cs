@@ -105,6 +105,8 @@ namespace GenericModule.Tests
 
         public Task WaitForStopped() => WaitUntil(() => App.State == ApplicationState.Stopped && App.ApplicationProcess == null, "the application to stop");
 
+        public Task WaitForSleeping() => WaitUntil(() => App.State == ApplicationState.Sleeping && App.ApplicationProcess == null, "the application to sleep");
+
         public Task WaitForConsole(string contents) => WaitUntil(() => App.ConsoleEntries.Any(e => e.Contents.Contains(contents)), contents);
 
         public async Task StartReady()

@@ -17,7 +17,7 @@ namespace GenericModule.Tests
             await instance.StartReady();
 
             Assert.True(instance.App.Sleep().Status);
-            await instance.WaitUntil(() => instance.App.State == ApplicationState.Sleeping && instance.App.ApplicationProcess == null, "the application to sleep");
+            await instance.WaitForSleeping();
 
             using var udp = new UdpClient();
             await instance.WaitUntil(() => udp.Send([1], 1, new IPEndPoint(IPAddress.Loopback, port)) > 0 && instance.App.State == ApplicationState.Ready, "a packet to wake it");
@@ -27,7 +27,7 @@ namespace GenericModule.Tests
             instance.App.Stop();
             await instance.WaitForStopped();
             Assert.True(instance.App.Start().Status);
-            await instance.WaitUntil(() => instance.App.State == ApplicationState.Sleeping && instance.App.ApplicationProcess == null, "the start to sleep");
+            await instance.WaitForSleeping();
         }
 
         [Fact]
@@ -41,7 +41,7 @@ namespace GenericModule.Tests
             Assert.Equal(ApplicationState.Ready, instance.App.State);
             instance.App.Tick(null, EventArgs.Empty);
 
-            await instance.WaitForState(ApplicationState.Sleeping);
+            await instance.WaitForSleeping();
         }
     }
 }
