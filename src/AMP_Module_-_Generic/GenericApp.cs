@@ -1055,7 +1055,7 @@ namespace GenericModule
 
 			while (!RCONClient.StartupCheck && (connectionChecks < 1440))
 			{
-				await Task.Delay(5000, CancelToken);
+				await Task.Delay(5000, CancelToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
 				if (CancelToken.IsCancellationRequested)
 				{
