@@ -862,6 +862,7 @@ namespace GenericModule
 
 			if (!preStartResult.Status)
 			{
+				ApplicationProcess = null;
 				return preStartResult;
 			}
 
@@ -872,6 +873,7 @@ namespace GenericModule
 			catch
 			{
 				State = ApplicationState.Failed;
+				ApplicationProcess = null;
 				throw;
 			}
 
@@ -1170,6 +1172,13 @@ namespace GenericModule
 		{
 			if (State != ApplicationState.Stopped)
 			{
+				if (ApplicationProcess == null)
+				{
+					SleepServer?.Stop();
+					State = ApplicationState.Stopped;
+					return;
+				}
+
 				State = andRestart ? 
 					ApplicationState.Restarting : 
 					(andSleep ? 
@@ -1401,6 +1410,7 @@ namespace GenericModule
 
 				if (ApplicationProcess == null)
 				{
+					SleepServer?.Stop();
 					State = ApplicationState.Stopped;
 				}
 			}

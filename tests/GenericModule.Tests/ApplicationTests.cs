@@ -149,6 +149,22 @@ namespace GenericModule.Tests
         }
 
         [Fact]
+        public void AStartThatFailsLeavesNothingToStop()
+        {
+            void StartFailsThenStops(Dictionary<string, object> app, string reason)
+            {
+                using var instance = new Instance(new { App = app }, files: ("app/server.sh", Instance.EchoServer));
+                Assert.Contains(reason, instance.App.Start().Reason);
+                instance.App.Stop();
+                Assert.Equal(ApplicationState.Stopped, instance.App.State);
+            }
+
+            var failingStage = new { UpdateSourcePlatform = "Both", UpdateSource = "CopyFilePath", UpdateSourceArgs = "missing.txt", UpdateSourceData = "copy.txt" };
+            StartFailsThenStops(Instance.EchoApp(("PreStartStages", new[] { failingStage })), "missing.txt does not exist");
+            StartFailsThenStops(Instance.EchoApp(("ExecutableLinux", "server.sh")), "unable to start the application");
+        }
+
+        [Fact]
         public async Task StopKillsAnApplicationThatOutlastsTheExitTimeout()
         {
             using var instance = Instance.Echo(("ExitString", "ignored"), ("ExitTimeout", 1));

@@ -31,6 +31,22 @@ namespace GenericModule.Tests
         }
 
         [Fact]
+        public async Task StopAndKillEndTheSleepSoThatItCanSleepAgain()
+        {
+            using var instance = Sleeper(Instance.FreePort());
+            await instance.StartReady();
+            Assert.True(instance.App.Sleep().Status);
+            await instance.WaitForSleeping();
+
+            instance.App.Stop();
+            Assert.Equal(ApplicationState.Stopped, instance.App.State);
+            Assert.True(instance.App.Sleep().Status);
+            instance.App.Kill();
+            Assert.Equal(ApplicationState.Stopped, instance.App.State);
+            Assert.True(instance.App.Sleep().Status);
+        }
+
+        [Fact]
         public async Task TickPutsAnEmptyServerToSleepAfterTheDelay()
         {
             using var instance = Sleeper(Instance.FreePort());
