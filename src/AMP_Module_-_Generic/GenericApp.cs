@@ -2144,7 +2144,7 @@ namespace GenericModule
 				{
 					Task.Run(async () =>
 					{
-						var HeartbeatSeconds = (int)Math.Floor(60m * module.settings.App.RCONHeartbeatMinutes);
+						var HeartbeatSeconds = Math.Max(1, (int)Math.Floor(60m * module.settings.App.RCONHeartbeatMinutes));
 
 						var elapsed = 0;
 						while (elapsed < 60)

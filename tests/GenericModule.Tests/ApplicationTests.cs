@@ -106,6 +106,13 @@ namespace GenericModule.Tests
             instance.App.WriteLine("hello there");
 
             await instance.WaitForConsole("You said: hello there");
+
+            // A heartbeat under a second is sent once a second.
+            instance.Module.settings.App.RCONHeartbeatMinutes = 0.001m;
+            instance.App.Tick(null, EventArgs.Empty);
+            await instance.WaitForConsole("You said: ping");
+            await Task.Delay(1500);
+            Assert.InRange(instance.App.ConsoleEntries.Count(e => e.Contents.EndsWith("You said: ping")), 1, 3);
         }
 
         [Fact]
