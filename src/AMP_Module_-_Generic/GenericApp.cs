@@ -1719,6 +1719,7 @@ namespace GenericModule
 					{
 						module.log.Error($"Failed to update {module.settings.App.DisplayName}");
 						t.End(TaskState.Failed, $"git pull returned code {result}");
+						return;
 					}
 
 					t.End(TaskState.Completed);
@@ -1734,6 +1735,7 @@ namespace GenericModule
 					{
 						module.log.Error($"Failed to clone {module.settings.App.DisplayName}");
 						t.End(TaskState.Failed, $"git clone returned code {result}");
+						return;
 					}
 
 					t.End(TaskState.Completed);
