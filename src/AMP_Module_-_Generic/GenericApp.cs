@@ -1517,7 +1517,7 @@ namespace GenericModule
 					return await DownloadAndUnpack(Source);
 
 				case GenericModuleConfig.UpdateSteps.ExtractArchive:
-					return await ExtractArchive(Source, Path.GetFileName(Source.UpdateSourceData));
+					return await ExtractArchive(Source, Source.UpdateSourceData);
 
 				case GenericModuleConfig.UpdateSteps.CopyFilePath:
 					if (Source.OverwriteExistingFiles || !File.Exists(Source.UpdateSourceData))
@@ -1532,7 +1532,7 @@ namespace GenericModule
 
 					if (Source.UnzipUpdateSource)
 					{
-						return await ExtractArchive(Source, Path.GetFileName(Source.UpdateSourceData));
+						return await ExtractArchive(Source, Source.UpdateSourceData);
 					}
 
 					break;

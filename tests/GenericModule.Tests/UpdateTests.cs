@@ -61,6 +61,7 @@ namespace GenericModule.Tests
                     new { UpdateSourcePlatform = "Both", UpdateSource = "SetExecutableFlag", UpdateSourceArgs = "server.sh" },
                     new { UpdateSourcePlatform = "Both", UpdateSource = "CreateFile", UpdateSourceArgs = "skipped.txt", UpdateSourceConditionSetting = "Edition", UpdateSourceConditionValue = "Full" },
                     new { UpdateSourcePlatform = "Both", UpdateSource = "CreateDirectory", UpdateSourceArgs = "once", OneShot = true },
+                    new { UpdateSourcePlatform = "Both", UpdateSource = "ExtractArchive", UpdateSourceData = "app/app.zip", UpdateSourceTarget = "copy" },
                 }
             }
         }, new[] { new { FieldName = "Edition", DefaultValue = "Lite" } });
@@ -81,7 +82,8 @@ namespace GenericModule.Tests
             Assert.Equal("From the tar", File.ReadAllText("app/readme.txt"));
             Assert.False(File.Exists("skipped.txt"));
             Assert.True(Directory.Exists("once"));
-            Assert.Equal(5, instance.Module.settings.App.UpdateSources.Count);
+            Assert.True(File.Exists("app/copy/server.sh"));
+            Assert.Equal(6, instance.Module.settings.App.UpdateSources.Count);
             Assert.True(instance.Module.settings.App.HasSuccessfullyUpdatedAtLeastOnce);
             Assert.Contains("app.zip", File.ReadAllLines("app/.autoExclude"));
         }
