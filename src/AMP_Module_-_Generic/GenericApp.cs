@@ -2012,7 +2012,7 @@ namespace GenericModule
 		private async Task<ActionResult> ExtractArchive(GenericModuleConfig.UpdateSourceInfo info, string archiveFilename)
 		{
 			var toTarget = Path.GetFullPath(string.IsNullOrWhiteSpace(info.UpdateSourceTarget) ?
-				module.settings.App.BaseDirectory :
+				BaseDirectory :
 				Path.Combine(module.settings.App.RootDir, info.UpdateSourceTarget));
 
 
