@@ -951,11 +951,10 @@ namespace GenericModule
 
 						if (Find.Success && RegexTest.Match(Find.Groups[3].Value).Success && int.TryParse(Find.Groups[1].Value, out int tempProcessID) && (tempProcessID != 0))
 						{
-							processID = tempProcessID;
-
 							int.TryParse(Find.Groups[2].Value, out int tempProcessRSS);
 							if (tempProcessRSS > processRSS)
 							{
+								processID = tempProcessID;
 								processRSS = int.Parse(Find.Groups[2].Value);
 							}
 						}

@@ -26,6 +26,24 @@ namespace GenericModule.Tests
         }
 
         [Fact]
+        public async Task TheChildProcessMonitorFollowsTheLargestMatchingProcess()
+        {
+            const string workers = """
+                #!/bin/sh
+                python3 -c 'import time; b = b"x" * (64 << 20); time.sleep(20)' monitored-worker &
+                sleep 0.5
+                python3 -c 'import time; time.sleep(20)' monitored-worker &
+                exec sh server.sh
+                """;
+            var app = Instance.EchoApp(("CommandLineArgs", "workers.sh"), ("MonitorChildProcessName", "monitored-worker"));
+            using var instance = new Instance(new { App = app }, null, null, ("app/server.sh", Instance.EchoServer), ("app/workers.sh", workers));
+
+            await instance.StartReady();
+
+            Assert.True(instance.App.ApplicationProcess.MonitorProcess.WorkingSet64 > 32 << 20);
+        }
+
+        [Fact]
         public void StartRefusesMissingSettingsExecutablesAndBindings()
         {
             string Refusal(object app, object manifest = null)
