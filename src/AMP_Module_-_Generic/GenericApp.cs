@@ -427,7 +427,7 @@ namespace GenericModule
 			var GeneratedArgs = string.Join(
 				module.settings.App.CommandLineParameterDelimiter,
 				module.DynamicSettingSpecs.Where(s => s.IncludeInCommandLine)
-				.Where(s => !s.SkipIfEmpty || !string.IsNullOrEmpty(module.Backing.ContainsKey(s.FieldName) ? module.Backing[s.FieldName] : s.FieldName))
+				.Where(s => !s.SkipIfEmpty || !string.IsNullOrEmpty(module.Backing.ContainsKey(s.FieldName) ? module.Backing[s.FieldName] : string.Empty))
 				.Select(s => 
 				{
 					if (!s.IsFlagArgument)
