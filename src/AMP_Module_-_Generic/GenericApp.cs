@@ -1243,7 +1243,10 @@ namespace GenericModule
 						{
 							File.WriteAllText(Path.Combine(module.settings.App.RootDir, module.settings.App.ExitFile), module.settings.App.ExitString);
 						}
-						catch { }
+						catch (Exception e)
+						{
+							module.log.Error($"Unable to write the exit file: {e.Message}");
+						}
 
 						break;
 
