@@ -1285,7 +1285,7 @@ namespace GenericModule
 				return;
 
 			ApplicationProcess.SendWin32CTRLC();
-			Utilities.RunUtility("taskkill.exe", $"/F /IM /PID {ApplicationProcess.Id}");
+			Utilities.RunUtility("taskkill.exe", $"/F /PID {ApplicationProcess.Id}");
 			Task.Run(async () =>
 			{
 				await Task.Delay(2500);
