@@ -1290,8 +1290,8 @@ namespace GenericModule
 			{
 				await Task.Delay(2500);
 
-				if (!ApplicationProcess.HasExited)
-					ApplicationProcess.Kill();
+				if (ApplicationProcess?.HasExited == false)
+					ApplicationProcess?.Kill();
 			});
 		}
 
