@@ -1438,7 +1438,7 @@ namespace GenericModule
 					if (ApplicationProcess.StartInfo.RedirectStandardInput)
 					{
 						ApplicationProcess.StandardInput.WriteLine(message);
-						ApplicationProcess.StandardInput.Flush();
+						ApplicationProcess?.StandardInput.Flush();
 					}
 					else
 					{

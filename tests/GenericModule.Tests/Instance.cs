@@ -11,9 +11,7 @@ namespace GenericModule.Tests
     // An instance folder, loaded the way the example host loads it.
     public sealed class Instance : IDisposable
     {
-        // A small application: prints the lines that the default regexes expect and answers what it reads. It exits a
-        // moment after "stop": GenericApp.WriteLine flushes the input after writing it, and throws if the process was
-        // let go in between.
+        // A small application: prints the lines that the default regexes expect and answers what it reads.
         public const string EchoServer = """
             #!/bin/sh
             t() { date +%H:%M:%S; }
@@ -21,7 +19,7 @@ namespace GenericModule.Tests
             echo "[$(t)] [INFO] Ready."
             while read -r line; do
               case "$line" in
-                stop) sleep 0.2; exit 0 ;;
+                stop) exit 0 ;;
                 join\ *) echo "[$(t)] [INFO] \"${line#join }\" (${line#join }-id) connected from [127.0.0.1:50000]" ;;
                 leave\ *) echo "[$(t)] [INFO] \"${line#leave }\" (${line#leave }-id) disconnected (Reason: quit)" ;;
                 say\ *) echo "[$(t)] [CHAT] <Alice> ${line#say }" ;;
