@@ -111,7 +111,7 @@ namespace GenericModule
 			}
 
 			var qResult = steamServer?.Init() ?? true;
-			var udpResult = udpServer?.Init() ?? false;
+			var udpResult = udpServer?.Init() ?? true;
 
 			return ActionResult.FromBool(qResult && udpResult);
 		}

@@ -47,6 +47,26 @@ namespace GenericModule.Tests
         }
 
         [Fact]
+        public async Task SleepListensOnASteamQueryPortAlone()
+        {
+            var port = Instance.FreePort();
+            var sleep = new UniversalSleep(IPAddress.Loopback, port, 0, GenericModuleConfig.SleepWakeupModes.Any, Utilities.DefaultLogger);
+            var ready = new TaskCompletionSource();
+            sleep.SleepReady += (s, e) => ready.TrySetResult();
+            using (var game = new UdpClient(new IPEndPoint(IPAddress.Loopback, port)))
+            {
+                // The application answers the query while it runs.
+                sleep.ServerStarted();
+                var query = await game.ReceiveAsync();
+                await game.SendAsync(System.Text.Encoding.Latin1.GetBytes("\xFF\xFF\xFF\xFFIinfo"), query.RemoteEndPoint);
+                await ready.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            }
+
+            Assert.True(sleep.Sleep().Status);
+            sleep.Stop();
+        }
+
+        [Fact]
         public async Task TickPutsAnEmptyServerToSleepAfterTheDelay()
         {
             using var instance = Sleeper(Instance.FreePort());
