@@ -112,6 +112,7 @@ namespace GenericModule
 
 			var qResult = steamServer?.Init() ?? true;
 			var udpResult = udpServer?.Init() ?? true;
+			IsActive = true;
 
 			return ActionResult.FromBool(qResult && udpResult);
 		}

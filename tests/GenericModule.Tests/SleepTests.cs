@@ -47,7 +47,7 @@ namespace GenericModule.Tests
         }
 
         [Fact]
-        public async Task SleepListensOnASteamQueryPortAlone()
+        public async Task SleepListensOnASteamQueryPortAloneOnceUntilStopped()
         {
             var port = Instance.FreePort();
             var sleep = new UniversalSleep(IPAddress.Loopback, port, 0, GenericModuleConfig.SleepWakeupModes.Any, Utilities.DefaultLogger);
@@ -62,6 +62,9 @@ namespace GenericModule.Tests
                 await ready.Task.WaitAsync(TimeSpan.FromSeconds(10));
             }
 
+            Assert.True(sleep.Sleep().Status);
+            Assert.Equal("Sleep is already running.", sleep.Sleep().Reason);
+            sleep.Stop();
             Assert.True(sleep.Sleep().Status);
             sleep.Stop();
         }
