@@ -403,7 +403,7 @@ namespace GenericModule
             {
                 var spec = DynamicSettingSpecs.FirstOrDefault(dss => dss.FieldName == kvp.Key);
 
-                if (spec!= null && !spec.ExcludeFromImport && Backing[kvp.Key] != kvp.Value)
+                if (spec!= null && !spec.ExcludeFromImport && Backing.ValueOrDefault(kvp.Key, null) != kvp.Value)
                 {
                     log.Debug(FormattableStringFactory.Create("Importing {0} with value {1}", kvp.Key, kvp.Value));
                     Backing[kvp.Key] = kvp.Value;

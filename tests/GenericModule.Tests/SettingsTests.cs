@@ -46,13 +46,14 @@ namespace GenericModule.Tests
             {
                 new { FieldName = "MaxPlayers", ParamFieldName = "max-players", DefaultValue = "10" },
                 new { FieldName = "Motd", ParamFieldName = "motd", DefaultValue = "Hi", ExcludeFromImport = true },
+                new { FieldName = "Seed", ParamFieldName = "level-seed" },
             };
             var metaconfig = new[] { new { ConfigFile = "server.properties", Importable = true, AutoMap = true } };
-            using var instance = new Instance(new { App = Instance.EchoApp() }, manifest, metaconfig, ("app/server.properties", "max-players=20\nmotd=Changed\nother=1\n"));
+            using var instance = new Instance(new { App = Instance.EchoApp() }, manifest, metaconfig, ("app/server.properties", "max-players=20\nmotd=Changed\nother=1\nlevel-seed=42\n"));
 
             var changes = instance.Api.GetType().GetMethod("ImportConfig").Invoke(instance.Api, ["server.properties"]);
 
-            Assert.Equal(new Dictionary<string, string> { ["Meta.GenericModule.MaxPlayers"] = "20" }, changes);
+            Assert.Equal(new Dictionary<string, string> { ["Meta.GenericModule.MaxPlayers"] = "20", ["Meta.GenericModule.Seed"] = "42" }, changes);
             Assert.Equal("20", instance.Module.Backing["MaxPlayers"]);
             Assert.Equal("Hi", instance.Module.Backing["Motd"]);
         }
