@@ -713,7 +713,7 @@ namespace GenericModule
                 if (n != null)
                 {
                     log.Debug(FormattableStringFactory.Create("Merged setting {0} using {1}", node.FieldName, node.ParamFieldName));
-                    n.Replace(JToken.FromObject(GetTokenTypedValue(node.FieldName, n.Type)));
+                    n.Replace(new JValue(GetTokenTypedValue(node.FieldName, n.Type)));
                 }
             }
 

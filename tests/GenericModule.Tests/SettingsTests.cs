@@ -7,7 +7,11 @@ namespace GenericModule.Tests
         [Fact]
         public void SavingASettingWritesIniSubsectionsAndJsonkvpAndMergesIntoJson()
         {
-            var manifest = new[] { new { FieldName = "ServerName", ParamFieldName = "server.name", DefaultValue = "Main" } };
+            var manifest = new[]
+            {
+                new { FieldName = "ServerName", ParamFieldName = "server.name", DefaultValue = "Main" },
+                new { FieldName = "Motd", ParamFieldName = "server.motd", DefaultValue = (string)null },
+            };
             var metaconfig = new object[]
             {
                 new { ConfigFile = "game.ini", Subsections = new[] { new { Heading = "Server", SettingMappings = new Dictionary<string, string> { ["Name"] = "ServerName", ["Port"] = "$ApplicationPort1" } } } },
@@ -15,7 +19,7 @@ namespace GenericModule.Tests
                 new { ConfigFile = "flat.json", Subsections = new[] { new { Heading = "", SettingMappings = new Dictionary<string, string> { ["name"] = "ServerName", ["port"] = "$ApplicationPort1" } } } },
             };
             using var instance = new Instance(new { App = Instance.EchoApp(("ApplicationPort1", 27015)) }, manifest, metaconfig,
-                ("app/settings.json", """{ "server": { "name": "Main", "slots": 8 } }"""));
+                ("app/settings.json", """{ "server": { "name": "Main", "slots": 8, "motd": null } }"""));
 
             instance.Module.Backing["ServerName"] = "Other";
             instance.Module.SaveChanges("ServerName", "Other");
