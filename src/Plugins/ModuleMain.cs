@@ -111,6 +111,7 @@ namespace GenericModule
                 {
                     log.Error(FormattableStringFactory.Create("unable to read settings manifest file."));
                     log.WriteException(ex);
+                    DynamicSettingSpecs ??= Enumerable.Empty<DynamicSettingSpec>();
                 }
             }
             else
