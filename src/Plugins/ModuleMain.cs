@@ -147,6 +147,7 @@ namespace GenericModule
                 {
                     log.Error(FormattableStringFactory.Create("unable to read meta config manifest file."));
                     log.WriteException(ex);
+                    MetaConfigFiles ??= Enumerable.Empty<MetaConfigFile>();
                 }
             }
             else
