@@ -135,7 +135,7 @@ namespace GenericModule
                                 ".json" => "jsonkvp",
                                 ".properties" => "kvp",
                                 ".ini" => "ini",
-                                _ => ext.Substring(1)
+                                _ => ext.TrimStart('.')
                             };
                         }
                     }
