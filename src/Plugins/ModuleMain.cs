@@ -766,7 +766,7 @@ namespace GenericModule
                     _ => value,
                 };
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException or OverflowException)
             {
                 log.Warning(FormattableStringFactory.Create("Unable to express {0} from {1} as {2}", value, FieldName, TokenType));
 
