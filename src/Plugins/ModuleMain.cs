@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Web;
 using System.Xml;
 using static steamcmdplugin.Steamcmdhelper;
 using Formatting = Newtonsoft.Json.Formatting;
@@ -811,13 +812,13 @@ namespace GenericModule
                         DynamicSettingSpecs
                           .Where(s => !s.IncludeInCommandLine)
                           .Select(s => new { name = s.FieldName, value = variables.ContainsKey(s.FieldName) ? variables[s.FieldName] : s.FieldName })
-                          .Select(n => string.Format(configFormat, n.name, n.value))
+                          .Select(n => string.Format(configFormat, n.name, fileInfo.ConfigType == "jsonkvp" ? HttpUtility.JavaScriptStringEncode(n.value) : n.value))
                           .ForEach(lines.Add);
                     }
 
                     s.SettingMappings
                       .Select(kvp => new { name = kvp.Key, value = variables.ContainsKey(kvp.Value) ? variables[kvp.Value] : kvp.Value })
-                      .Select(n => string.Format(configFormat, n.name, n.value))
+                      .Select(n => string.Format(configFormat, n.name, fileInfo.ConfigType == "jsonkvp" ? HttpUtility.JavaScriptStringEncode(n.value) : n.value))
                       .ForEach(lines.Add);
                 }
 
