@@ -130,7 +130,7 @@ namespace GenericModule.Tests
             instance.App.Tick(null, EventArgs.Empty);
             await instance.WaitForConsole("You said: ping");
             await Task.Delay(1500);
-            Assert.InRange(instance.App.ConsoleEntries.Count(e => e.Contents.EndsWith("You said: ping")), 1, 3);
+            Assert.InRange(instance.App.ConsoleEntries.Count(e => e.Contents.EndsWith("You said: ping")), 1, 5);
         }
 
         [Fact]

@@ -83,7 +83,7 @@ namespace GenericModule.Tests
             Assert.False(File.Exists("skipped.txt"));
             Assert.True(Directory.Exists("once"));
             Assert.True(File.Exists("app/copy/server.sh"));
-            Assert.Equal(6, instance.Module.settings.App.UpdateSources.Count);
+            await instance.WaitUntil(() => instance.Module.settings.App.UpdateSources.Count == 6, "the OneShot stage to be dropped");
             Assert.True(instance.Module.settings.App.HasSuccessfullyUpdatedAtLeastOnce);
             Assert.Contains("app.zip", File.ReadAllLines("app/.autoExclude"));
         }
