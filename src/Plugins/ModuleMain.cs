@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -110,7 +109,7 @@ namespace GenericModule
                 }
                 catch (Exception ex)
                 {
-                    log.Error(FormattableStringFactory.Create("unable to read settings manifest file."));
+                    log.Error("unable to read settings manifest file.");
                     log.WriteException(ex);
                     DynamicSettingSpecs ??= Enumerable.Empty<DynamicSettingSpec>();
                 }
@@ -146,7 +145,7 @@ namespace GenericModule
                 }
                 catch (Exception ex)
                 {
-                    log.Error(FormattableStringFactory.Create("unable to read meta config manifest file."));
+                    log.Error("unable to read meta config manifest file.");
                     log.WriteException(ex);
                     MetaConfigFiles ??= Enumerable.Empty<MetaConfigFile>();
                 }
@@ -239,7 +238,7 @@ namespace GenericModule
 
             if (changes > 0)
             {
-                log.Info(FormattableStringFactory.Create("{0} Legacy ports migrated.", changes));
+                log.Info($"{changes} Legacy ports migrated.");
             }
         }
 
@@ -345,7 +344,7 @@ namespace GenericModule
         {
             if (!File.Exists(finalPath) && fileInfo.ConfigType != "template")
             {
-                log.Warning(FormattableStringFactory.Create("Tried to merge config file {0} but the file does not exist.", finalPath));
+                log.Warning($"Tried to merge config file {finalPath} but the file does not exist.");
                 return;
             }
 
@@ -367,7 +366,7 @@ namespace GenericModule
                     MergeTemplate(finalPath, fileInfo);
                     break;
                 default:
-                    log.Warning(FormattableStringFactory.Create("Tried to merge config file {0} but this file type is not supported for automatic merging.", finalPath));
+                    log.Warning($"Tried to merge config file {finalPath} but this file type is not supported for automatic merging.");
                     break;
             }
         }
@@ -376,7 +375,7 @@ namespace GenericModule
         {
             if (!File.Exists(finalPath) && fileInfo.ConfigType != "template")
             {
-                log.Warning(FormattableStringFactory.Create("Tried to import config file {0} but the file does not exist.", finalPath));
+                log.Warning($"Tried to import config file {finalPath} but the file does not exist.");
                 return null;
             }
 
@@ -398,7 +397,7 @@ namespace GenericModule
                     break;
                 default:
                     buffer = new Dictionary<string, string>();
-                    log.Warning(FormattableStringFactory.Create("Tried to merge config file {0} but this file type is not supported for automatic importing.", finalPath));
+                    log.Warning($"Tried to merge config file {finalPath} but this file type is not supported for automatic importing.");
                     break;
             }
 
@@ -408,7 +407,7 @@ namespace GenericModule
 
                 if (spec!= null && !spec.ExcludeFromImport && Backing.ValueOrDefault(kvp.Key, null) != kvp.Value)
                 {
-                    log.Debug(FormattableStringFactory.Create("Importing {0} with value {1}", kvp.Key, kvp.Value));
+                    log.Debug($"Importing {kvp.Key} with value {kvp.Value}");
                     Backing[kvp.Key] = kvp.Value;
                     Changes["Meta.GenericModule." + kvp.Key] = kvp.Value;
                 }
@@ -422,7 +421,7 @@ namespace GenericModule
             Encoding e = fileInfo.GetEncoding();
             var file = File.ReadAllText(fileInfo.ConfigFileTemplate, e);
 
-            log.Info(FormattableStringFactory.Create("Merging config file {0} (Template) using {1} encoding.", finalPath, e.EncodingName));
+            log.Info($"Merging config file {finalPath} (Template) using {e.EncodingName} encoding.");
 
             var regex = new Regex(@"{{(.+?)}}");
 
@@ -434,17 +433,17 @@ namespace GenericModule
 
                 if (value == null)
                 {
-                    log.Developer(FormattableStringFactory.Create("No merge available for {0}", node));
+                    log.Developer($"No merge available for {node}");
                     return m.Value;
                 }
 
-                log.Debug(FormattableStringFactory.Create("Merged setting {0} using {1}", value.FieldName, node));
+                log.Debug($"Merged setting {value.FieldName} using {node}");
 
                 return settings.App.GetValue(value.FieldName, platform.OS);
             });
 
             File.WriteAllText(finalPath, patched, e);
-            log.Debug(FormattableStringFactory.Create("Finished merging {0}", finalPath));
+            log.Debug($"Finished merging {finalPath}");
         }
 
         private void MergeINI(string finalPath, MetaConfigFile fileInfo)
@@ -456,7 +455,7 @@ namespace GenericModule
             StringBuilder final = new StringBuilder();
             string sect = null;
 
-            log.Info(FormattableStringFactory.Create("Merging config file {0} (INI format) using {1} encoding.", finalPath, e.EncodingName));
+            log.Info($"Merging config file {finalPath} (INI format) using {e.EncodingName} encoding.");
 
             var paramRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigFormatRegex) ? @"^(?<key>.+?)=(?<value>.+?)?$" : fileInfo.ConfigFormatRegex;
             var paramFormat = string.IsNullOrWhiteSpace(fileInfo.ConfigFormat) ? @"{0}={1}" : fileInfo.ConfigFormat;
@@ -483,12 +482,12 @@ namespace GenericModule
                     var value = DynamicSettingSpecs.FirstOrDefault(s => s.ParamFieldName == fqn);
                     if (value == null)
                     {
-                        log.Developer(FormattableStringFactory.Create("No merge available for {0}", fqn));
+                        log.Developer($"No merge available for {fqn}");
                         final.AppendLine(line);
                     }
                     else
                     {
-                        log.Debug(FormattableStringFactory.Create("Merged setting {0} using {1}", value.FieldName, fqn));
+                        log.Debug($"Merged setting {value.FieldName} using {fqn}");
                         final.AppendLine(string.Format(paramFormat, mParam.Groups[1].Value, settings.App.GetValue(value.FieldName, platform.OS)));
                     }
                     continue;
@@ -498,7 +497,7 @@ namespace GenericModule
             }
 
             File.WriteAllText(finalPath, final.ToString(), e);
-            log.Debug(FormattableStringFactory.Create("Finished merging {0}", finalPath));
+            log.Debug($"Finished merging {finalPath}");
         }
 
         private IDictionary<string, string> ImportINI(string finalPath, MetaConfigFile fileInfo)
@@ -510,7 +509,7 @@ namespace GenericModule
             Dictionary<string, string> final = new Dictionary<string, string>();
             string sect = null;
 
-            log.Info(FormattableStringFactory.Create("Importing config file {0} (INI format).", finalPath));
+            log.Info($"Importing config file {finalPath} (INI format).");
 
             var paramRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigFormatRegex) ? @"^(?<key>.+?)=(?<value>.+?)?$" : fileInfo.ConfigFormatRegex;
             var sectRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigHeaderRegex) ? @"^\[(.+?)\]$" : fileInfo.ConfigHeaderRegex;
@@ -534,19 +533,19 @@ namespace GenericModule
                     var value = DynamicSettingSpecs.FirstOrDefault(s => s.ParamFieldName == fqn);
                     if (value == null)
                     {
-                        log.Developer(FormattableStringFactory.Create("No import available for {0}", fqn));
+                        log.Developer($"No import available for {fqn}");
 
                     }
                     else
                     {
-                        log.Debug(FormattableStringFactory.Create("Imported setting {0} using {1}", value.FieldName, fqn));
+                        log.Debug($"Imported setting {value.FieldName} using {fqn}");
                         final[value.FieldName] = mParam.Groups["value"].Value;
                     }
                     continue;
                 }
             }
 
-            log.Debug(FormattableStringFactory.Create("Finished importing {0}", finalPath));
+            log.Debug($"Finished importing {finalPath}");
 
             return final;
         }
@@ -566,7 +565,7 @@ namespace GenericModule
             string[] lines = File.ReadAllLines(finalPath, e);
             StringBuilder final = new StringBuilder();
 
-            log.Info(FormattableStringFactory.Create("Merging config file {0} (KVP format) using {1} encoding.", finalPath, e.EncodingName));
+            log.Info($"Merging config file {finalPath} (KVP format) using {e.EncodingName} encoding.");
 
             foreach (string line in lines)
             {
@@ -576,11 +575,11 @@ namespace GenericModule
                     var value = DynamicSettingSpecs.FirstOrDefault(s => s.ParamFieldName == node);
                     if (value == null)
                     {
-                        log.Developer(FormattableStringFactory.Create("No merge available for {0}", node));
+                        log.Developer($"No merge available for {node}");
                         final.AppendLine(line);
                         continue;
                     }
-                    log.Debug(FormattableStringFactory.Create("Merged setting {0} using {1}", value.FieldName, node));
+                    log.Debug($"Merged setting {value.FieldName} using {node}");
                     final.AppendLine(string.Format(fileInfo.ConfigFormat, node, settings.App.GetValue(value.FieldName, platform.OS)));
                 }
                 else
@@ -590,7 +589,7 @@ namespace GenericModule
             }
 
             File.WriteAllText(finalPath, final.ToString(), e);
-            log.Debug(FormattableStringFactory.Create("Finished merging {0}", finalPath));
+            log.Debug($"Finished merging {finalPath}");
         }
 
         private IDictionary<string, string> ImportKVP(string finalPath, MetaConfigFile fileInfo)
@@ -608,7 +607,7 @@ namespace GenericModule
             string[] lines = File.ReadAllLines(finalPath, e);
             Dictionary<string, string> final = new Dictionary<string, string>();
 
-            log.Info(FormattableStringFactory.Create("Importing config file {0} (KVP format).", finalPath));
+            log.Info($"Importing config file {finalPath} (KVP format).");
 
             foreach (string line in lines)
             {
@@ -618,15 +617,15 @@ namespace GenericModule
                     var value = DynamicSettingSpecs.FirstOrDefault(s => s.ParamFieldName == node);
                     if (value == null)
                     {
-                        log.Developer(FormattableStringFactory.Create("No merge available for {0}", node));
+                        log.Developer($"No merge available for {node}");
                         continue;
                     }
-                    log.Debug(FormattableStringFactory.Create("Imported setting {0} using {1}", value.FieldName, node));
+                    log.Debug($"Imported setting {value.FieldName} using {node}");
                     final[value.FieldName] = m.Groups["value"].Value;
                 }
             }
 
-            log.Debug(FormattableStringFactory.Create("Finished importing {0}", finalPath));
+            log.Debug($"Finished importing {finalPath}");
 
             return final;
         }
@@ -635,13 +634,13 @@ namespace GenericModule
         {
             XmlDocument file = new XmlDocument();
             file.Load(finalPath);
-            log.Info(FormattableStringFactory.Create("Merging config file {0} (XML format)", finalPath));
+            log.Info($"Merging config file {finalPath} (XML format)");
             foreach (DynamicSettingSpec node in DynamicSettingSpecs.Where(s => !string.IsNullOrWhiteSpace(s.ParamFieldName)))
             {
                 var n = file.SelectSingleNode(node.ParamFieldName);
                 if (n != null)
                 {
-                    log.Debug(FormattableStringFactory.Create("Merged setting {0} using {1}", node.FieldName, node.ParamFieldName));
+                    log.Debug($"Merged setting {node.FieldName} using {node.ParamFieldName}");
                     switch (n.NodeType)
                     {
                         case XmlNodeType.Element:
@@ -658,26 +657,26 @@ namespace GenericModule
                 }
                 else
                 {
-                    log.Warning(FormattableStringFactory.Create("No XML document node could be found for {0}", node.ParamFieldName));
+                    log.Warning($"No XML document node could be found for {node.ParamFieldName}");
                 }
             }
 
             file.Save(finalPath);
-            log.Debug(FormattableStringFactory.Create("Finished merging {0}", finalPath));
+            log.Debug($"Finished merging {finalPath}");
         }
 
         private IDictionary<string, string> ImportXML(string finalPath)
         {
             XmlDocument file = new XmlDocument();
             file.Load(finalPath);
-            log.Info(FormattableStringFactory.Create("Importing config file {0} (XML format)", finalPath));
+            log.Info($"Importing config file {finalPath} (XML format)");
             Dictionary<string, string> final = new Dictionary<string, string>();
             foreach (DynamicSettingSpec node in DynamicSettingSpecs.Where(s => !string.IsNullOrWhiteSpace(s.ParamFieldName)))
             {
                 var n = file.SelectSingleNode(node.ParamFieldName);
                 if (n != null)
                 {
-                    log.Debug(FormattableStringFactory.Create("Imported setting {0} using {1}", node.FieldName, node.ParamFieldName));
+                    log.Debug($"Imported setting {node.FieldName} using {node.ParamFieldName}");
                     switch (n.NodeType)
                     {
                         case XmlNodeType.Element:
@@ -694,11 +693,11 @@ namespace GenericModule
                 }
                 else
                 {
-                    log.Warning(FormattableStringFactory.Create("No XML document node could be found for {0}", node.ParamFieldName));
+                    log.Warning($"No XML document node could be found for {node.ParamFieldName}");
                 }
             }
 
-            log.Debug(FormattableStringFactory.Create("Finished importing {0}", finalPath));
+            log.Debug($"Finished importing {finalPath}");
 
             return final;
         }
@@ -708,20 +707,20 @@ namespace GenericModule
             Encoding e = fileInfo.GetEncoding();
             JObject file = JObject.Parse(File.ReadAllText(finalPath, e));
 
-            log.Info(FormattableStringFactory.Create("Merging config file {0} (JSON format) using {1} encoding.", finalPath, e.EncodingName));
+            log.Info($"Merging config file {finalPath} (JSON format) using {e.EncodingName} encoding.");
 
             foreach (DynamicSettingSpec node in DynamicSettingSpecs.Where(s => !string.IsNullOrWhiteSpace(s.ParamFieldName)))
             {
                 var n = file.SelectToken(node.ParamFieldName);
                 if (n != null)
                 {
-                    log.Debug(FormattableStringFactory.Create("Merged setting {0} using {1}", node.FieldName, node.ParamFieldName));
+                    log.Debug($"Merged setting {node.FieldName} using {node.ParamFieldName}");
                     n.Replace(new JValue(GetTokenTypedValue(node.FieldName, n.Type)));
                 }
             }
 
             File.WriteAllText(finalPath, file.ToString(Formatting.Indented), e);
-            log.Debug(FormattableStringFactory.Create("Finished merging {0}", finalPath));
+            log.Debug($"Finished merging {finalPath}");
         }
 
         private IDictionary<string, string> ImportJSON(string finalPath, MetaConfigFile fileInfo)
@@ -731,19 +730,19 @@ namespace GenericModule
 
             Dictionary<string, string> final = new Dictionary<string, string>();
 
-            log.Info(FormattableStringFactory.Create("Importing config file {0} (JSON format)", finalPath));
+            log.Info($"Importing config file {finalPath} (JSON format)");
 
             foreach (DynamicSettingSpec node in DynamicSettingSpecs.Where(s => !string.IsNullOrWhiteSpace(s.ParamFieldName)))
             {
                 var n = file.SelectToken(node.ParamFieldName);
                 if (n != null && Backing.ContainsKey(node.FieldName))
                 {
-                    log.Debug(FormattableStringFactory.Create("Imported setting {0} using {1}", node.FieldName, node.ParamFieldName));
+                    log.Debug($"Imported setting {node.FieldName} using {node.ParamFieldName}");
                     final.Add(node.FieldName, n.ToString());
                 }
             }
 
-            log.Debug(FormattableStringFactory.Create("Finished importing {0}", finalPath));
+            log.Debug($"Finished importing {finalPath}");
 
             return final;
         }
@@ -769,7 +768,7 @@ namespace GenericModule
             }
             catch (Exception ex) when (ex is FormatException or OverflowException)
             {
-                log.Warning(FormattableStringFactory.Create("Unable to express {0} from {1} as {2}", value, FieldName, TokenType));
+                log.Warning($"Unable to express {value} from {FieldName} as {TokenType}");
 
                 return TokenType switch
                 {
@@ -788,7 +787,7 @@ namespace GenericModule
             {
                 Encoding e = fileInfo.GetEncoding();
 
-                log.Info(FormattableStringFactory.Create("Writing config file {0} using {1} encoding.", finalPath, e.EncodingName));
+                log.Info($"Writing config file {finalPath} using {e.EncodingName} encoding.");
 
                 using StreamWriter sw = new StreamWriter(finalPath, false, e);
 

@@ -9,15 +9,10 @@ namespace ModuleShared
     public interface ILogger
     {
         void Info(string message);
-        void Info(FormattableString message);
         void Warning(string message);
-        void Warning(FormattableString message);
         void Error(string message);
-        void Error(FormattableString message);
         void Debug(string message);
-        void Debug(FormattableString message);
         void Developer(string message);
-        void Developer(FormattableString message);
         void WriteException(Exception exception);
         void Chat(string user, string message);
         void ConsoleOutput(string line);
@@ -55,15 +50,10 @@ namespace ModuleShared
         private static void Write(string level, object message) => Console.WriteLine($"[{level}] {message}");
 
         public void Info(string message) => Write("Info", message);
-        public void Info(FormattableString message) => Write("Info", message);
         public void Warning(string message) => Write("Warning", message);
-        public void Warning(FormattableString message) => Write("Warning", message);
         public void Error(string message) => Write("Error", message);
-        public void Error(FormattableString message) => Write("Error", message);
         public void Debug(string message) => Write("Debug", message);
-        public void Debug(FormattableString message) => Write("Debug", message);
         public void Developer(string message) => Write("Developer", message);
-        public void Developer(FormattableString message) => Write("Developer", message);
         public void WriteException(Exception exception) => Write("Error", exception);
         public void Chat(string user, string message) => Write("Chat", $"<{user}> {message}");
         public void ConsoleOutput(string line) => Write("Console", line);
