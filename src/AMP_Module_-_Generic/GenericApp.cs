@@ -376,7 +376,7 @@ namespace GenericModule
 
 			string exe = module.settings.App.GetTemplatedValue((module.platform.OS == SupportedOS.Windows) ? module.settings.App.ExecutableWin : module.settings.App.ExecutableLinux, module.platform.OS);
 
-			if (StringExtensions.IsMatch(exe, @"^\$PATH[\\\/]"))
+			if (exe.IsMatch(@"^\$PATH[\\\/]"))
 			{
 				var exename = exe.Substring(6);
 
@@ -470,7 +470,7 @@ namespace GenericModule
 
 			string exe = module.settings.App.GetTemplatedValue((module.platform.OS == SupportedOS.Windows) ? module.settings.App.ExecutableWin : module.settings.App.ExecutableLinux, module.platform.OS);
 
-			if (StringExtensions.IsMatch(exe, @"^\$PATH[\\\/]"))
+			if (exe.IsMatch(@"^\$PATH[\\\/]"))
 			{
 				var exename = exe.Substring(6);
 				var result = Utilities.GetEnvPathContaining(exename);
