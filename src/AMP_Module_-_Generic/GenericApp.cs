@@ -268,7 +268,7 @@ namespace GenericModule
 			if (portSeperator > -1 && int.TryParse(input.Substring(portSeperator + 1), out endpointPort))
 			{
 				// Invalid endpoint (port out of range)
-				if (endpointPort < 0 || endpointPort > 65535)
+				if (endpointPort < IPEndPoint.MinPort || endpointPort > IPEndPoint.MaxPort)
 				{
 					endpoint = null;
 					return false;
