@@ -902,7 +902,7 @@ namespace GenericModule
 
 			if (!string.IsNullOrWhiteSpace(module.settings.App.MonitorChildProcessName))
 			{
-				if (module.platform.OS.ToString() != "Windows")
+				if (module.platform.OS != SupportedOS.Windows)
 				{
 					ToMonitor = null;
 					SetupChildProcessMonitor();
