@@ -266,8 +266,7 @@ namespace GenericModule
 
             if (features.GetFeatureIsAvailable<IUpdateProvider>())
             {
-                IUpdateProvider up = features.RequestFeature<IUpdateProvider>();
-                app.UpdateProvider = up;
+                app.UpdateProvider = features.RequestFeature<IUpdateProvider>();
             }
         }
 
