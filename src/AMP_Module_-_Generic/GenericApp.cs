@@ -714,7 +714,7 @@ namespace GenericModule
 		{
 			var IncompleteSettings = module.DynamicSettingSpecs.Where(d => d.Required).Where(d =>
 			{
-				return string.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null)?.ToString());
+				return string.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null));
 			});
 
 			if (IncompleteSettings.Any())
@@ -1814,7 +1814,7 @@ namespace GenericModule
 		{
 			var IncompleteSettings = module.DynamicSettingSpecs.Where(d => d.Required).Where(d =>
 			{
-				return string.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null)?.ToString());
+				return string.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null));
 			});
 
 			if (IncompleteSettings.Any())
