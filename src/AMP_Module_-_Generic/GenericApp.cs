@@ -2055,27 +2055,27 @@ namespace GenericModule
 
 					string tarArgs = ((ext == ".bz2" || ext == ".tar") ? "xvf" : "zxf");
 
-					var result2 = Utilities.RunUtility(tarPath, $"{tarArgs} \"{archiveFilename}\"", Path.GetFullPath(toTarget));
-					if (result2 != 0)
+					var tarResult = Utilities.RunUtility(tarPath, $"{tarArgs} \"{archiveFilename}\"", Path.GetFullPath(toTarget));
+					if (tarResult != 0)
 					{
-						return ActionResult.FailureReason($"tar returned exit code {result2} while attempting to extract archive.");
+						return ActionResult.FailureReason($"tar returned exit code {tarResult} while attempting to extract archive.");
 					}
 
 					break;
 
 				// .7z files are extracted using 7z.exe on Windows (if installed), or 7z on Linux (if installed)
 				case ".7z":
-					var utilityname2 = module.platform.OS == SupportedOS.Windows ? "7z.exe" : "7z";
-					var utilityPath2 = Utilities.GetEnvPathContaining(utilityname2);
+					var sevenZipName = module.platform.OS == SupportedOS.Windows ? "7z.exe" : "7z";
+					var sevenZipPath = Utilities.GetEnvPathContaining(sevenZipName);
 
 
-					if ((module.platform.OS == SupportedOS.Windows) && (utilityPath2 == null))
+					if ((module.platform.OS == SupportedOS.Windows) && (sevenZipPath == null))
 					{
 						var possibleUtilityPath = Utilities.GetEnvPathContaining("7zr.exe") ?? Environment.ExpandEnvironmentVariables(@"%programfiles%\7-Zip\7z.exe");
 
 						if (File.Exists(possibleUtilityPath))
 						{
-							utilityPath2 = possibleUtilityPath;
+							sevenZipPath = possibleUtilityPath;
 						}
 						else
 						{
@@ -2083,19 +2083,19 @@ namespace GenericModule
 
 							if (File.Exists(possibleUtilityPath))
 							{
-								utilityPath2 = possibleUtilityPath;
+								sevenZipPath = possibleUtilityPath;
 							}
 						}
 					}
 
-					if (utilityPath2 == null)
+					if (sevenZipPath == null)
 					{
-						return ActionResult.FailureReason($"'{utilityname2}' is not installed.");
+						return ActionResult.FailureReason($"'{sevenZipName}' is not installed.");
 					}
 
-					var additionalFlags2 = "x -aoa -o\"" + toTarget + "\"";
+					var sevenZipArgs = "x -aoa -o\"" + toTarget + "\"";
 
-					var resultCode = Utilities.RunUtility(utilityPath2, $"{additionalFlags2} \"{archiveFilename}\"", Path.GetFullPath(toTarget));
+					var resultCode = Utilities.RunUtility(sevenZipPath, $"{sevenZipArgs} \"{archiveFilename}\"", Path.GetFullPath(toTarget));
 					if (resultCode != 0)
 					{
 						return ActionResult.FailureReason($"7z returned exit code {resultCode} while attempting to extract archive.");
