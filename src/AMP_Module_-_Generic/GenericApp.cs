@@ -955,7 +955,7 @@ namespace GenericModule
 							if (tempProcessRSS > processRSS)
 							{
 								processID = tempProcessID;
-								processRSS = int.Parse(Find.Groups[2].Value);
+								processRSS = tempProcessRSS;
 							}
 						}
 					}
